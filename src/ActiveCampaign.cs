@@ -191,6 +191,14 @@ namespace Everlytic {
           ["isrequired"] = 0
         },
         new JObject {
+          ["title"] = "GUEST_PHONE",
+          ["type"] = "text",
+          ["descript"] = "Guest Phone",
+          ["defval"] = "",
+          ["visible"] = 1,
+          ["isrequired"] = 0
+        },
+        new JObject {
           ["title"] = "CONFIRMATION_NO",
           ["type"] = "text",
           ["descript"] = "Confirmation no",
