@@ -359,14 +359,14 @@ namespace Everlytic {
             foreach (JObject field in page) {
               if (!fields.Any((JToken existing) => existing["title"].ToString() == field["title"].ToString())) {
                 fields.Add(field);
-                // The offset advances only for newly added titles. A page made only of duplicates
-                // is therefore requested again.
-                offset++;
               }
+              // The offset counts every field read, repeated titles included, so paging ends once
+              // it reaches the total.
+              offset++;
             }
           }
         }
-      } while (!result.IsNullOrEmpty() && !result["meta"]["total"].IsNullOrEmpty() && result["meta"]["total"].GetValue<int>() > fields.Count);
+      } while (!result.IsNullOrEmpty() && !result["meta"]["total"].IsNullOrEmpty() && result["meta"]["total"].GetValue<int>() > offset);
       return fields;
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SBase;
 using Stubs;
@@ -94,6 +95,21 @@ namespace Everlytic.Tests {
       Assert.True(ActiveCampaign.UploadActiveCampaign(7, ref guests, "key", "acme"));
       JObject language = mServer.Fields.Single(pField => (string)pField["title"] == "LANGUAGE");
       Assert.Equal("dropdown", (string)language["type"]);
+    }
+
+    [Fact]
+    public void RepeatedTitlesEndFieldPaging() {
+      for (int index = 0; index < 99; index++) {
+        mServer.Fields.Add(new JObject { ["id"] = "f" + index, ["title"] = "OWN_" + index });
+      }
+      mServer.Fields.Add(new JObject { ["id"] = "twin1", ["title"] = "TWIN" });
+      mServer.Fields.Add(new JObject { ["id"] = "twin2", ["title"] = "TWIN" });
+      mServer.Fields.Add(new JObject { ["id"] = "notes", ["title"] = "BOOKING_NOTES" });
+      List<SurveyInfo> guests = new List<SurveyInfo> { guest("a@example.com") };
+      Task<bool> upload = Task.Run(() => ActiveCampaign.UploadActiveCampaign(7, ref guests, "key", "acme"));
+      Assert.True(upload.Wait(TimeSpan.FromSeconds(30)), "the upload did not return");
+      Assert.True(upload.Result);
+      Assert.DoesNotContain(mServer.Fields.GroupBy(pField => (string)pField["title"]), pGroup => pGroup.Key != "TWIN" && pGroup.Count() > 1);
     }
 
     /// <summary>
