@@ -3,6 +3,7 @@
 // CONNECT, then speaks TLS with a self-signed certificate for *.api-us1.com that it makes at start.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -109,7 +110,7 @@ namespace Stubs {
     private JObject handle(string pMethod, string pTarget, string pToken, string pBody, out int pStatus) {
       string[] target = pTarget.Split('?');
       string path = target[0];
-      var query = HttpUtility.ParseQueryString(target.Length > 1 ? target[1] : "");
+      NameValueCollection query = HttpUtility.ParseQueryString(target.Length > 1 ? target[1] : "");
       pStatus = 403;
       if (pToken != ApiToken) {
         return new JObject { ["message"] = "The Api-Token header does not match this account" };
@@ -147,7 +148,7 @@ namespace Stubs {
         pStatus = 201;
         return new JObject { ["contact"] = contact };
       }
-      int index = Contacts.FindIndex(c => pMethod == "PUT" && path == "/api/3/contacts/" + c["id"]);
+      int index = pMethod == "PUT" ? Contacts.FindIndex(c => path == "/api/3/contacts/" + c["id"]) : -1;
       if (index < 0) {
         pStatus = 404;
         return new JObject { ["message"] = "Nothing is served at " + pMethod + " " + path };
