@@ -145,10 +145,10 @@ namespace Everlytic {
         new JObject {
           ["title"] = "GUEST_NAME_ID",
           ["type"] = "text",
-          ["descript"] = "Language",
-          ["defval"] = "English",
+          ["descript"] = "Guest Name Id",
+          ["defval"] = "",
           ["visible"] = 1,
-          ["isrequired"] = 1
+          ["isrequired"] = 0
         },
         new JObject {
           ["title"] = "LANGUAGE",
