@@ -357,7 +357,7 @@ namespace Everlytic {
           JArray page = (JArray)result["fields"];
           if (!page.IsNullOrEmpty()) {
             foreach (JObject field in page) {
-              if (!fields.Any((JToken existing) => existing["title"].ToString() == field["title"].ToString())) {
+              if (!fields.Any(existing => existing["title"].ToString() == field["title"].ToString())) {
                 fields.Add(field);
               }
               // The offset counts every field read, repeated titles included, so paging ends once
